@@ -35,10 +35,10 @@ internal sealed class DefaultJobRecovery : IJobRecovery
         int countRetry = context.JobDetail.JobDataMap.TryGetValue("RetryCounts", out object? value) ? Convert.ToInt32(value) : 0;
 
         // Если достигли лимита попыток восстановления, игнорим
-        if (countRetry > _options.Value.RetryCounts.Value)
+        if (countRetry >= _options.Value.RetryCounts.Value)
         {
             _logger.LogError($"Исчерпано кол-во попыток перезапуска для задачи `{methodDescription}`. Кол-во попыток: `{_options.Value.RetryCounts}`");
-            // Once the stored counter is greater than RetryCounts, the job is left without a new
+            // Once the stored counter reaches RetryCounts, the job is left without a new
             // trigger.
             return Task.CompletedTask;
         }
