@@ -33,23 +33,23 @@ internal sealed class ActionJob<TService> : IJob where TService : notnull
     public ValueTask Execute(IJobExecutionContext context, CancellationToken cancellationToken = default)
     {
         // Holds the serialized expression, not a plain method name.
-        string expressionByte = context.JobDetail.JobDataMap.GetString("MethodName")!;
+        string serializedExpression = context.JobDetail.JobDataMap.GetString("MethodName")!;
 
-        Remote.Linq.Expressions.LambdaExpression methodCall = _serializer.Deserialize<Remote.Linq.Expressions.LambdaExpression>(expressionByte)!;
+        Remote.Linq.Expressions.LambdaExpression methodCall = _serializer.Deserialize<Remote.Linq.Expressions.LambdaExpression>(serializedExpression)!;
 
         // The Remote.Linq tree is turned back into a LINQ expression so it can be compiled.
-        System.Linq.Expressions.Expression<Action<TService>>? function = methodCall.ToLinqExpression() as System.Linq.Expressions.Expression<Action<TService>>;
+        System.Linq.Expressions.Expression<Action<TService>>? method = methodCall.ToLinqExpression() as System.Linq.Expressions.Expression<Action<TService>>;
 
         using IServiceScope scope = _provider.CreateScope();
 
         try
         {
-            function?.Compile().Invoke(scope.ServiceProvider.GetRequiredService<TService>());
+            method?.Compile().Invoke(scope.ServiceProvider.GetRequiredService<TService>());
         }
         catch (Exception e)
         {
             // This name is used in logs and in the retry message.
-            string methodDescription = $"{typeof(TService).Name}.{ExpressionInfoHelper.GetMemberName(function!)}";
+            string methodDescription = $"{typeof(TService).Name}.{ExpressionInfoHelper.GetMemberName(method!)}";
 
             _logger.LogError(e, $"Фоновая задача `{methodDescription}` завершилась с ошибкой.");
 

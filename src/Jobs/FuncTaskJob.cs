@@ -32,9 +32,9 @@ internal sealed class FuncTaskJob<TService> : IJob where TService : notnull
     }
     public async ValueTask Execute(IJobExecutionContext context, CancellationToken cancellationToken = default)
     {
-        string expressionByte = context.JobDetail.JobDataMap.GetString("MethodName")!;
+        string serializedExpression = context.JobDetail.JobDataMap.GetString("MethodName")!;
 
-        Remote.Linq.Expressions.LambdaExpression methodCall = _serializer.Deserialize<Remote.Linq.Expressions.LambdaExpression>(expressionByte)!;
+        Remote.Linq.Expressions.LambdaExpression methodCall = _serializer.Deserialize<Remote.Linq.Expressions.LambdaExpression>(serializedExpression)!;
 
         // The delegate type has to match the one the call was stored as.
         System.Linq.Expressions.Expression<Func<TService, Task>>? method = methodCall.ToLinqExpression() as System.Linq.Expressions.Expression<Func<TService, Task>>;
