@@ -41,8 +41,7 @@ public static class ServiceExtensions
                 .PostConfigure<IOptions<PersistenceSchedulerOptions>>((scheduler, options) =>
                 {
                     scheduler.MaxBatchSize = options.Value.BatchMaxCount;
-                    // BatchTimeWindow is in milliseconds. For example, 500 gives TimeSpan of 0.5
-                    // s.
+                    // BatchTimeWindow is in milliseconds. For example, 500 gives 0.5 s.
                     scheduler.BatchTriggerAcquisitionFireAheadTimeWindow = TimeSpan.FromMilliseconds(options.Value.BatchTimeWindow);
                 });
 
